@@ -52,7 +52,7 @@ namespace UBIK.Interface.Module.XML.Tools {
     }
     #endregion Virtual Members
     protected string CreateTargetFileName(string file) {
-      return String.Format("{0}\\{1}", this.WorkingFolder, file);
+      return Path.Combine(this.WorkingFolder, file);
     }
 
     protected bool CreateFile(string fileName) {

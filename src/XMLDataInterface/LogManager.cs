@@ -105,7 +105,7 @@ namespace UBIK.Interface.Module.XML.Tools {
     /// <param name="file"></param>
     /// <returns></returns>
     public static string CreateFileFullPath(string folder, string file) {
-      return string.Format("{0}\\{1}", folder, file);
+      return Path.Combine(folder, file);
     }
 
     /// <summary>
