@@ -29,7 +29,7 @@ namespace UBIK.Kernel
         internal List<BaseProperty> Properties { get; private set; }
 
         /// <summary>
-        /// A new object of this class; unless the save is deferred, it is saved at once.
+        /// A new object of this class (the stand-in keeps no creator); unless the save is deferred, it is saved at once.
         /// </summary>
         public ContentClass CreateNewInstance(Login creator, bool deferSave)
         {

@@ -54,7 +54,7 @@ namespace UBIK.Kernel
             {
                 return;
             }
-            foreach (Guid oldView in Objects.Where(o => viewClass != null && o.Value.MetaClass == viewClass).Select(o => o.Key).ToList())
+            foreach (Guid oldView in Objects.Where(o => o.Value.MetaClass == viewClass).Select(o => o.Key).ToList())
             {
                 Objects.Remove(oldView);
             }
