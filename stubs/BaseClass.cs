@@ -145,12 +145,13 @@ namespace UBIK.Kernel
         }
 
         /// <summary>
-        /// The data of this object's relation to the other one, with the properties of the relation class of that name;
-        /// null where there is no such relation or relation class.
+        /// The data of the relation of that name between this object and the other one, in either direction (the one this
+        /// object holds first), with the properties of the relation class of that name; null where there is no such
+        /// relation or relation class.
         /// </summary>
         public RelationData GetRelationDataObject(string name, RelationalObject other)
         {
-            Relation relation = FindRelation(name, other);
+            Relation relation = FindRelation(name, other) ?? other.FindRelation(name, this);
             MetaClass relationClass;
             if (relation != null && relation.Data == null && MetaClass.Environment.RelationClasses.TryGetValue(name, out relationClass))
             {

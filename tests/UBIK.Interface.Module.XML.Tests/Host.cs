@@ -35,7 +35,7 @@ namespace UBIK.Interface.Module.XML.Tests
       <Reference><Plant TargetType='Plant' UseHierarchy='1'>Plant</Plant><Manufacturer TargetType='Vendor'>Manufacturer</Manufacturer></Reference>
       <Relation>
         <MaintainedBy TargetType='Vendor' Name='Maintains'><Property><Contract>Contract</Contract></Property></MaintainedBy>
-        <ServicedBy TargetType='Vendor' Name='Services' Reverse='1' />
+        <ServicedBy TargetType='Vendor' Name='Services' Reverse='1'><Property><Shift>Shift</Shift></Property></ServicedBy>
       </Relation>
     </Unit>
   </Import>

@@ -67,7 +67,7 @@ namespace UBIK.Interface.Module.XML.Tests
         [Fact]
         public void ImportFindsByGuidOrByEitherKeyWritesIndexedAndUnvalidatedValuesAndReverseRelations()
         {
-            Host.Import("<Vendor Code='V9' TaxNo='T9' /><Plant Code='P9'><Unit Code='U9'><Tag>north</Tag><Pieces>4</Pieces><ServicedBy Code='V9' /></Unit></Plant>");
+            Host.Import("<Vendor Code='V9' TaxNo='T9' /><Plant Code='P9'><Unit Code='U9'><Tag>north</Tag><Pieces>4</Pieces><ServicedBy Code='V9'><Shift>Night</Shift></ServicedBy></Unit></Plant>");
             RelationalObject vendor = Host.One("Vendor", "V9");
             RelationalObject unit = Host.One("Unit", "U9");
             Host.Import("<Vendor Code='V9-other' TaxNo='T9'><Name>By tax number</Name></Vendor><Unit ID='" + unit.ID + "' Code='U9-other'><Name>By id</Name></Unit>");
@@ -86,6 +86,7 @@ namespace UBIK.Interface.Module.XML.Tests
             Assert.False(pieces.ValueIsValid);
             Assert.Same(unit, Assert.Single(vendor.RelatesFrom("Services")));
             Assert.Empty(unit.RelatesFrom("Services"));
+            Assert.Equal("Night", Host.Value(unit.GetRelationDataObject("Services", vendor), "Shift"));
         }
 
         [Fact]
