@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using UBIK.Kernel;
 
@@ -158,9 +159,9 @@ namespace UBIK.Interface.Module.XML.Tools {
             break;
           case PropertyTypes.utFloat:
             if (index >= 0) {
-              hasWritten = ubikObject.TrySetValue<double>(propName, index, double.Parse(value));
+              hasWritten = ubikObject.TrySetValue<double>(propName, index, double.Parse(value, CultureInfo.InvariantCulture));
             } else {
-              hasWritten = ubikObject.TrySetValue<double>(propName, double.Parse(value));
+              hasWritten = ubikObject.TrySetValue<double>(propName, double.Parse(value, CultureInfo.InvariantCulture));
             }
             break;
           case PropertyTypes.utLargeString:
@@ -262,7 +263,7 @@ namespace UBIK.Interface.Module.XML.Tools {
                 }
                 break;
               case PropertyTypes.utFloat:
-                resultValue = value.ToString();
+                resultValue = Convert.ToString(value, CultureInfo.InvariantCulture);
                 break;
               case PropertyTypes.utLargeString:
                 if (value is string) {

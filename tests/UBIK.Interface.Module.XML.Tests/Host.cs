@@ -18,35 +18,42 @@ namespace UBIK.Interface.Module.XML.Tests
     {
         internal static readonly UBIKEnvironment Environment = UBIKEnvironment.Load(Path.Combine(AppContext.BaseDirectory, "store.xml"));
 
+        /// <summary>
+        /// The mapping of most tests; its XML comments, at every level, are passed over.
+        /// </summary>
         internal const string Mapping = @"<UbikXMLMap>
+  <!-- the import -->
   <Import>
+    <!-- a class map per record type -->
     <Vendor MetaClass='Vendor'>
-      <Identifier><ID UseGuid='1' /><Code>Code</Code><TaxNo LogicalAND='0'>TaxNo</TaxNo></Identifier>
+      <!-- keys -->
+      <Identifier><!-- by id --><ID UseGuid='1' /><Code>Code</Code><TaxNo LogicalAND='0'>TaxNo</TaxNo></Identifier>
       <Property><Name>Name</Name></Property>
     </Vendor>
     <Plant MetaClass='Plant'>
       <Identifier><ID UseGuid='1' /><Code>Code</Code></Identifier>
       <Property><Name>Name</Name></Property>
-      <Object><Unit /></Object>
+      <Object><!-- units --><Unit /></Object>
     </Plant>
     <Unit MetaClass='Unit'>
       <Identifier><ID UseGuid='1' /><Code>Code</Code></Identifier>
-      <Property><Name>Name</Name><Tag Index='1'>Tags</Tag><Pieces Validate='0'>Pieces</Pieces></Property>
-      <Reference><Plant TargetType='Plant' UseHierarchy='1'>Plant</Plant><Manufacturer TargetType='Vendor'>Manufacturer</Manufacturer></Reference>
+      <Property><!-- values --><Name>Name</Name><Capacity>Capacity</Capacity><Tag Index='1'>Tags</Tag><Pieces Validate='0'>Pieces</Pieces></Property>
+      <Reference><!-- links --><Plant TargetType='Plant' UseHierarchy='1'>Plant</Plant><Manufacturer TargetType='Vendor'>Manufacturer</Manufacturer></Reference>
       <Relation>
-        <MaintainedBy TargetType='Vendor' Name='Maintains'><Property><Contract>Contract</Contract></Property></MaintainedBy>
+        <!-- relations -->
+        <MaintainedBy TargetType='Vendor' Name='Maintains'><!-- data --><Property><!-- fields --><Contract>Contract</Contract><Rate>Rate</Rate></Property></MaintainedBy>
         <ServicedBy TargetType='Vendor' Name='Services' Reverse='1'><Property><Shift>Shift</Shift></Property></ServicedBy>
       </Relation>
     </Unit>
   </Import>
-  <Export>
+  <Export><!-- the export -->
     <Vendor MetaClass='Vendor'><Identifier><ID UseGuid='1' /></Identifier><Property><Code Validate='0'>Code</Code></Property></Vendor>
     <Plant MetaClass='Plant'><Identifier><ID UseGuid='1' /></Identifier><Property><Code Validate='0'>Code</Code><Name>Name</Name></Property></Plant>
     <Unit MetaClass='Unit'>
       <Identifier><ID UseGuid='1' /></Identifier>
-      <Property><Code Validate='0'>Code</Code><Name>Name</Name></Property>
+      <Property><Code Validate='0'>Code</Code><Name>Name</Name><Capacity>Capacity</Capacity></Property>
       <Reference><Plant TargetType='Plant' UseHierarchy='1'>Plant</Plant><Manufacturer TargetType='Vendor'>Manufacturer</Manufacturer></Reference>
-      <Relation><MaintainedBy TargetType='Vendor' Name='Maintains'><Property><Contract>Contract</Contract></Property></MaintainedBy></Relation>
+      <Relation><MaintainedBy TargetType='Vendor' Name='Maintains'><Property><Contract>Contract</Contract><Rate>Rate</Rate></Property></MaintainedBy></Relation>
     </Unit>
   </Export>
 </UbikXMLMap>";

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -13,7 +14,7 @@ namespace UBIK.Interface.Module.XML.Tests
         [Fact]
         public void ImportCreatesObjectsValuesAndLinksAndUpdatesThemOnTheNextImport()
         {
-            string data = @"<Vendor Code='V1'><Name>Vendor one</Name></Vendor>
+            string data = @"<!-- vendors first --><Vendor Code='V1'><Name>Vendor one</Name></Vendor>
 <Plant Code='P1'><Name>Plant one</Name>
   <Unit Code='U1'><Name>{0}</Name><Manufacturer Code='V1' /><MaintainedBy Code='V1'><Contract>C-1</Contract></MaintainedBy></Unit>
 </Plant>";
@@ -40,13 +41,27 @@ namespace UBIK.Interface.Module.XML.Tests
         [Fact]
         public void ExportWritesTheViewAndTheDataObject()
         {
-            Host.Import(@"<Vendor Code='V2' /><Plant Code='P2'><Name>Plant two</Name>
-  <Unit Code='U2'><Name>Mixer</Name><Manufacturer Code='V2' /><MaintainedBy Code='V2'><Contract>C-2</Contract></MaintainedBy></Unit>
+            // numbers in the files are written with a dot, also where the machine's own culture writes a comma
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            RelationalObject vendor, unit;
+            XmlDocument export;
+            try
+            {
+                Host.Import(@"<Vendor Code='V2' /><Plant Code='P2'><Name>Plant two</Name>
+  <Unit Code='U2'><Name>Mixer</Name><Capacity>12.5</Capacity><Manufacturer Code='V2' /><MaintainedBy Code='V2'><Contract>C-2</Contract><Rate>0.75</Rate></MaintainedBy></Unit>
 </Plant>");
-            RelationalObject vendor = Host.One("Vendor", "V2");
-            RelationalObject unit = Host.One("Unit", "U2");
-
-            XmlDocument export = Host.Export(Host.Mapping, "DataObject=" + vendor.ID);
+                vendor = Host.One("Vendor", "V2");
+                unit = Host.One("Unit", "U2");
+                export = Host.Export(Host.Mapping, "DataObject=" + vendor.ID);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal("V2", export.SelectSingleNode("/UbikXMLData/Vendor[@ID='" + vendor.ID + "']/Code").InnerText);
             XmlElement plant = (XmlElement)export.SelectSingleNode("/UbikXMLData/Plant[Code='P2']");
@@ -55,9 +70,11 @@ namespace UBIK.Interface.Module.XML.Tests
             XmlElement exportedUnit = (XmlElement)plant.SelectSingleNode("Unit[Code='U2']");
             Assert.Equal(unit.ID, exportedUnit.GetAttribute("ID"));
             Assert.Equal("Mixer", exportedUnit.SelectSingleNode("Name").InnerText);
+            Assert.Equal("12.5", exportedUnit.SelectSingleNode("Capacity").InnerText);
             Assert.Equal(vendor.ID, ((XmlElement)exportedUnit.SelectSingleNode("Manufacturer")).GetAttribute("ID"));
             Assert.Equal(vendor.ID, ((XmlElement)exportedUnit.SelectSingleNode("MaintainedBy")).GetAttribute("ID"));
             Assert.Equal("C-2", exportedUnit.SelectSingleNode("MaintainedBy/Contract").InnerText);
+            Assert.Equal("0.75", exportedUnit.SelectSingleNode("MaintainedBy/Rate").InnerText);
         }
 
         [Fact]

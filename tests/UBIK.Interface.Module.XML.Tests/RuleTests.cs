@@ -22,7 +22,7 @@ namespace UBIK.Interface.Module.XML.Tests
             int vendors = Host.Find("Vendor").Count;
             string folder = Host.NewFolder();
             Host.Run("import", folder, Host.Mapping, "DataFile=" + Path.Combine(folder, "missing.xml"));
-            Host.Run("import", folder, Host.Mapping, "DataFile=" + Host.Write(folder, "text.xml", "Vendor V12"), "LogFolder=" + folder, "LogFile=run.log");
+            Assert.Throws<XmlException>(() => Host.Run("import", folder, Host.Mapping, "DataFile=" + Host.Write(folder, "text.xml", "Vendor V12"), "LogFolder=" + folder, "LogFile=run.log"));
             Assert.Equal(vendors, Host.Find("Vendor").Count);
             Assert.Contains("\tERROR\t", File.ReadAllText(Path.Combine(folder, "run.log")));
         }
@@ -41,7 +41,7 @@ namespace UBIK.Interface.Module.XML.Tests
         [Fact]
         public void ExportFollowsValidationFixedValuesTimeStampsHierarchyAndObjectMappings()
         {
-            Host.Import("<Plant Code='P8'><Name>Plant eight</Name><Unit Code='U8'><Name>Press</Name><Pieces>3</Pieces></Unit></Plant>");
+            Host.Import("<Vendor Code='V8' /><Plant Code='P8'><Name>Plant eight</Name><Unit Code='U8'><Name>Press</Name><Pieces>3</Pieces><Manufacturer Code='V8' /><MaintainedBy Code='V8'><Contract>C-8</Contract></MaintainedBy></Unit></Plant>");
             RelationalObject plant = Host.One("Plant", "P8");
             RelationalObject unit = Host.One("Unit", "U8");
 
@@ -53,7 +53,9 @@ namespace UBIK.Interface.Module.XML.Tests
             export = Host.Export(@"<UbikXMLMap><Export EvaluateUTS='1'>
   <Plant MetaClass='Plant'><Property><Code Validate='0'>Code</Code><Kind Value='site'>Name</Kind></Property><Object><Vendor /></Object></Plant>
   <Vendor MetaClass='Vendor' />
-  <Unit MetaClass='Unit'><Property><Code Validate='0'>Code</Code><Name>Name</Name><Pieces>Pieces</Pieces></Property></Unit>
+  <Unit MetaClass='Unit'><Property><Code Validate='0'>Code</Code><Name>Name</Name><Pieces>Pieces</Pieces></Property>
+    <Reference><Manufacturer TargetType='Supplier'>Manufacturer</Manufacturer></Reference>
+    <Relation><MaintainedBy TargetType='Supplier' Name='Maintains'><Property><Contract>Contract</Contract></Property></MaintainedBy></Relation></Unit>
 </Export></UbikXMLMap>", "DataObject=" + unit.ID);
             XmlElement exportedPlant = (XmlElement)export.SelectSingleNode("/UbikXMLData/Plant[Code='P8']");
             Assert.Equal(plant.UpdateTimeStamp.ToOADate().ToString(), exportedPlant.GetAttribute("UTS"));
@@ -62,6 +64,8 @@ namespace UBIK.Interface.Module.XML.Tests
             XmlNode exportedUnit = export.SelectSingleNode("/UbikXMLData/Unit[Code='U8']");
             Assert.Equal("Press", exportedUnit.SelectSingleNode("Name").InnerText);
             Assert.Null(exportedUnit.SelectSingleNode("Pieces"));
+            Assert.Null(exportedUnit.SelectSingleNode("Manufacturer"));
+            Assert.Null(exportedUnit.SelectSingleNode("MaintainedBy"));
         }
 
         [Fact]
@@ -87,6 +91,11 @@ namespace UBIK.Interface.Module.XML.Tests
             Assert.Same(unit, Assert.Single(vendor.RelatesFrom("Services")));
             Assert.Empty(unit.RelatesFrom("Services"));
             Assert.Equal("Night", Host.Value(unit.GetRelationDataObject("Services", vendor), "Shift"));
+
+            string folder = Host.Import("<Plant Code='P16'><Unit ID='not-a-guid' Code='U16' /><Unit Code='U17' /></Plant>");
+            Assert.Empty(Host.Find("Unit", "U16"));
+            Assert.Single(Host.Find("Unit", "U17"));
+            Assert.Contains("\tERROR\t", File.ReadAllText(Path.Combine(folder, "run.log")));
         }
 
         [Fact]

@@ -134,7 +134,7 @@ namespace UBIK.Interface.Module.XML
             {
                 if (node.Name.Equals(XMLConstants.XMLMappingEnvelope))
                 {
-                    foreach (XmlElement element in node.ChildNodes)
+                    foreach (XmlElement element in node.ChildNodes.OfType<XmlElement>())
                     {
                         if (element.Name.Equals(ELEM_IMPORT))
                         {
@@ -202,7 +202,7 @@ namespace UBIK.Interface.Module.XML
         {
             List<ClassMapping> returnStatement = new List<ClassMapping>();
 
-            foreach (XmlElement classMapElement in item.ChildNodes)
+            foreach (XmlElement classMapElement in item.ChildNodes.OfType<XmlElement>())
             {
                 //Name of the ClassMap is the name of the xml element
 
@@ -221,7 +221,7 @@ namespace UBIK.Interface.Module.XML
         {
             List<ClassMapping> returnStatement = new List<ClassMapping>();
 
-            foreach (XmlElement classMapElement in item.ChildNodes)
+            foreach (XmlElement classMapElement in item.ChildNodes.OfType<XmlElement>())
             {
                 //Name of the ClassMap is the name of the xml element
 
@@ -261,7 +261,7 @@ namespace UBIK.Interface.Module.XML
 
             //Iterate through children
 
-            foreach (XmlElement childElement in item.ChildNodes)
+            foreach (XmlElement childElement in item.ChildNodes.OfType<XmlElement>())
             {
                 switch (childElement.Name)
                 {
@@ -316,7 +316,7 @@ namespace UBIK.Interface.Module.XML
 
             int index = 0;
 
-            foreach (XmlElement element in item.ChildNodes)
+            foreach (XmlElement element in item.ChildNodes.OfType<XmlElement>())
             {
                 if (element.InnerText.Length > 0 || element.HasAttribute(ATTR_ISGUID))
                 {
@@ -349,7 +349,7 @@ namespace UBIK.Interface.Module.XML
         {
             List<PropertyMapping> propertyList = new List<PropertyMapping>();
 
-            foreach (XmlElement element in item.ChildNodes)
+            foreach (XmlElement element in item.ChildNodes.OfType<XmlElement>())
             {
                 if (element.InnerText.Length > 0)
                 {
@@ -391,7 +391,7 @@ namespace UBIK.Interface.Module.XML
 
             bool useHierarchy = false;
 
-            foreach (XmlElement element in item.ChildNodes)
+            foreach (XmlElement element in item.ChildNodes.OfType<XmlElement>())
             {
                 if (element.HasAttribute(ATTR_TARGETTYPE) && element.InnerText.Length > 0)
                 {
@@ -433,7 +433,7 @@ namespace UBIK.Interface.Module.XML
     
             bool useHierarchy = false;
 
-            foreach (XmlElement element in item.ChildNodes)
+            foreach (XmlElement element in item.ChildNodes.OfType<XmlElement>())
             {
                 if (element.HasAttribute(ATTR_TARGETTYPE) )
                 {
@@ -451,7 +451,7 @@ namespace UBIK.Interface.Module.XML
                     }
 
                     //Add all property mappings
-                    foreach (XmlElement propertyElement in element.ChildNodes)
+                    foreach (XmlElement propertyElement in element.ChildNodes.OfType<XmlElement>())
                     {
                         if (propertyElement.Name == ELEM_PROPERTY)
                         {
@@ -487,7 +487,7 @@ namespace UBIK.Interface.Module.XML
         {
             List<ObjectMapping> objList = new List<ObjectMapping>();
 
-            foreach (XmlElement element in item.ChildNodes)
+            foreach (XmlElement element in item.ChildNodes.OfType<XmlElement>())
             {
                 ObjectMapping newObjMap = new ObjectMapping();
 

@@ -140,7 +140,7 @@ namespace UBIK.Interface.Module.XML
             {
                 string internalTag = GetUBIKMetaClassName(xmlTag, flagImportExport);
 
-                if (this.XMLMapping.TryGetClassMapping(internalTag, DIRECTION_EXPORT, out classMap))
+                if (internalTag != null && this.XMLMapping.TryGetClassMapping(internalTag, DIRECTION_EXPORT, out classMap))
                 {
                     return classMap;
 

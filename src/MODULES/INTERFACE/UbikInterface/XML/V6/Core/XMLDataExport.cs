@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using System.Reflection;
@@ -314,6 +315,10 @@ namespace UBIK.Interface.Module.XML
         private XmlNode AddRelationNode(ContentClass ubikContent, ContentClass parentObject, RelationMapping relMap, XmlNode objNode)
         {
             XmlNode relNode = AddLinkNode(parentObject, relMap, objNode);
+            if (relNode == null)
+            {
+                return null;
+            }
             if (relMap.PropertyMappings != null)
             {
                 object val;
@@ -322,7 +327,7 @@ namespace UBIK.Interface.Module.XML
                     RelationData relData = ((RelationalObject)parentObject).GetRelationDataObject(relMap.InternalName, (RelationalObject)ubikContent);
                     if (relData != null && relData.TryGetValue<object>(propMap.InternalName, out val) && val != null)
                     {
-                        AddElement(propMap.ExternalName, val.ToString(), relNode);
+                        AddElement(propMap.ExternalName, val is double ? ((double)val).ToString(CultureInfo.InvariantCulture) : val.ToString(), relNode);
                     }
                 }
             }

@@ -112,12 +112,13 @@ namespace UBIK.Interface.Module.XML
             catch (Exception e)
             {
                 WriteLog(LogCategory.cErrorCategory, MethodBase.GetCurrentMethod(), e.Message);
+                throw;
             }
             foreach (XmlNode node in xmlInDoc.ChildNodes)
             {
                 if (node.Name.Equals(xmlConverter.ImportConfiguration.DataEnvelope))
                 {
-                    foreach (XmlElement elem in node.ChildNodes)
+                    foreach (XmlElement elem in node.ChildNodes.OfType<XmlElement>())
                     {
                         ProcessXMLData(elem, "/" + xmlConverter.ImportConfiguration.DataEnvelope + "/" + elem.Name);
                     }
@@ -203,7 +204,7 @@ namespace UBIK.Interface.Module.XML
             if (xmlConverter.GetUBIKMetaClass(xmlItem, interfaceDirection, out metaClass, out retVal))
             {
                 RelationalObject ubikObject = UpdateOrCreateContentObject(xmlItem, metaClass, retVal, xPath);
-                if (xmlConverter.ImportConfiguration.EvaluateReferences && retVal.ReferenceMappingsHierarchy != null && retVal.ReferenceMappingsHierarchy.Count() > 0)
+                if (ubikObject != null && xmlConverter.ImportConfiguration.EvaluateReferences && retVal.ReferenceMappingsHierarchy != null && retVal.ReferenceMappingsHierarchy.Count() > 0)
                 {
                     foreach (ReferenceMapping refMap in retVal.ReferenceMappingsHierarchy)
                     {
@@ -212,7 +213,7 @@ namespace UBIK.Interface.Module.XML
                     }
 
                 }
-                if (xmlConverter.ImportConfiguration.EvaluateRelations && retVal.RelationMappingsHierarchy != null && retVal.RelationMappingsHierarchy.Count() > 0)
+                if (ubikObject != null && xmlConverter.ImportConfiguration.EvaluateRelations && retVal.RelationMappingsHierarchy != null && retVal.RelationMappingsHierarchy.Count() > 0)
                 {
                     foreach (RelationMapping relMap in retVal.RelationMappingsHierarchy)
                     {
@@ -385,7 +386,7 @@ namespace UBIK.Interface.Module.XML
                 }
                 catch (Exception e)
                 {
-                    WriteLog(LogCategory.cDebugCategory, MethodBase.GetCurrentMethod(), e.Message);
+                    WriteLog(LogCategory.cErrorCategory, MethodBase.GetCurrentMethod(), e.Message);
                     Console.WriteLine(e.Message);
                 }
             }
