@@ -260,7 +260,7 @@ namespace UBIK.Interface.Module.XML
                         {
                             if (parentObject != null)
                             {
-                                if (!((RelationalObject)parentObject).ID.Equals(((RelationalObject)refObj).ID))
+                                if (!parentObject.ID.Equals(refObj.ID))
                                 {
                                     AddLinkNode(refObj, refMap, objNode);
                                 }
@@ -290,14 +290,14 @@ namespace UBIK.Interface.Module.XML
             {
                 foreach (RelationMapping relMap in relationMappings)
                 {
-                    UBIKClassList<RelationalObject> ubikCLs = ((RelationalObject)ubikContent).RelatesFrom(relMap.InternalName);
+                    UBIKClassList<RelationalObject> ubikCLs = ubikContent.RelatesFrom(relMap.InternalName);
                     if (ubikCLs != null)
                     {
                         foreach (ContentClass relObj in ubikCLs)
                         {
                             if (parentObject != null)
                             {
-                                if (!((RelationalObject)parentObject).ID.Equals(((RelationalObject)relObj).ID))
+                                if (!parentObject.ID.Equals(relObj.ID))
                                 {
                                     AddRelationNode(ubikContent, relObj, relMap, objNode);
                                 }
@@ -324,7 +324,7 @@ namespace UBIK.Interface.Module.XML
                 object val;
                 foreach (PropertyMapping propMap in relMap.PropertyMappings)
                 {
-                    RelationData relData = ((RelationalObject)parentObject).GetRelationDataObject(relMap.InternalName, (RelationalObject)ubikContent);
+                    RelationData relData = parentObject.GetRelationDataObject(relMap.InternalName, ubikContent);
                     if (relData != null && relData.TryGetValue<object>(propMap.InternalName, out val) && val != null)
                     {
                         AddElement(propMap.ExternalName, val is double ? ((double)val).ToString(CultureInfo.InvariantCulture) : val.ToString(), relNode);
