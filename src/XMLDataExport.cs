@@ -96,9 +96,7 @@ namespace UBIK.Interface.Module.XML
             
             interfaceDirection = XMLConverter.DirectionExport;
 
-            XmlNode ubikRoot = null;
-
-            ubikRoot = xmlExportDoc.CreateElement(xmlConverter.ExportConfiguration.DataEnvelope);
+            XmlNode ubikRoot = xmlExportDoc.CreateElement(xmlConverter.ExportConfiguration.DataEnvelope);
             xmlExportDoc.AppendChild(ubikRoot);
 
             Guid ubikObjectGuid;

@@ -133,13 +133,11 @@ namespace UBIK.Interface.Module.XML
             {
                 if (parentMap.ObjectMappings != null)
                 {
-                    String xmlXPath2;
                     foreach (ObjectMapping objMap in parentMap.ObjectMappings)
                     {
-                        xmlXPath2 = objMap.ExternalName;
                         foreach (XmlElement newItem in xmlElem.SelectNodes(objMap.ExternalName))
                         {
-                            ProcessXMLData(newItem, xmlXPath2);
+                            ProcessXMLData(newItem, objMap.ExternalName);
                         }
                     }
                 }

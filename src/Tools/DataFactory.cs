@@ -241,8 +241,7 @@ namespace UBIK.Interface.Module.XML.Tools {
             ubikObject.TryGetValue<object>(propName, out value);
           }
           if (value != null) {
-            PropertyTypes pType = baseProp.PropertyType;
-            switch (pType) {
+            switch (baseProp.PropertyType) {
               case PropertyTypes.utBool:
                 if ((bool)value) {
                   resultValue = "1";

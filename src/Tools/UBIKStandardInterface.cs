@@ -108,23 +108,19 @@ namespace UBIK.Interface.Module.XML.Tools
             }
             if (parameters.TryGetValue(c_DBServer, out strParameter))
             {
-                string strConnect = m_connectString.Replace(SERVER_NAME, strParameter);
-                m_connectString = strConnect;
+                m_connectString = m_connectString.Replace(SERVER_NAME, strParameter);
             }
             if (parameters.TryGetValue(c_DBCatalog, out strParameter))
             {
-                string strConnect = m_connectString.Replace(CATALOG_NAME, strParameter);
-                m_connectString = strConnect;
+                m_connectString = m_connectString.Replace(CATALOG_NAME, strParameter);
             }
             if (parameters.TryGetValue(c_DBUser, out strParameter))
             {
-                string strConnect = m_connectString.Replace(USER_NAME, strParameter);
-                m_connectString = strConnect;
+                m_connectString = m_connectString.Replace(USER_NAME, strParameter);
             }
             if (parameters.TryGetValue(c_DBPWD, out strParameter))
             {
-                string strConnect = m_connectString.Replace(PWD, strParameter);
-                m_connectString = strConnect;
+                m_connectString = m_connectString.Replace(PWD, strParameter);
             }
         }
 
