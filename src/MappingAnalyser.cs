@@ -200,7 +200,7 @@ namespace UBIK.Interface.Module.XML
 
         private List<ClassMapping> CreateImportMappings(XmlElement item)
         {
-            List<ClassMapping> returnStatement = new List<ClassMapping>();
+            List<ClassMapping> classMaps = new List<ClassMapping>();
 
             foreach (XmlElement classMapElement in item.ChildNodes.OfType<XmlElement>())
             {
@@ -209,17 +209,17 @@ namespace UBIK.Interface.Module.XML
                 ClassMapping classMap = CreateClassMapping(classMapElement);
                 if (classMap != null)
                 {
-                    returnStatement.Add(classMap);
+                    classMaps.Add(classMap);
 
                 }
             }
 
-            return returnStatement;
+            return classMaps;
         }
 
         private List<ClassMapping> CreateExportMappings(XmlElement item)
         {
-            List<ClassMapping> returnStatement = new List<ClassMapping>();
+            List<ClassMapping> classMaps = new List<ClassMapping>();
 
             foreach (XmlElement classMapElement in item.ChildNodes.OfType<XmlElement>())
             {
@@ -228,11 +228,11 @@ namespace UBIK.Interface.Module.XML
                 ClassMapping classMap = CreateClassMapping(classMapElement);
                 if (classMap != null)
                 {
-                    returnStatement.Add(classMap);
+                    classMaps.Add(classMap);
                 }
             }
 
-            return returnStatement;
+            return classMaps;
         }
 
         private ClassMapping CreateClassMapping(XmlElement item)
