@@ -355,7 +355,7 @@ namespace UBIK.Interface.Module.XML
 
         public virtual RelationalObject GetContentObject(XmlElement xmlItem, string interfaceDirection, UBIK.Kernel.MetaClass metaClass = null, ClassMapping classMap = null)
         {
-            RelationalObject returnStatement = null;
+            RelationalObject contentObject = null;
 
             if (metaClass == null && classMap == null)
             {
@@ -384,7 +384,7 @@ namespace UBIK.Interface.Module.XML
 
                     if (guidStr.Length > 0)
                     {
-                        returnStatement = dataFactory.GetObjectByUID(Guid.Parse(guidStr), metaClass);
+                        contentObject = dataFactory.GetObjectByUID(Guid.Parse(guidStr), metaClass);
                     }
                 }
                 else
@@ -397,7 +397,7 @@ namespace UBIK.Interface.Module.XML
                     }
 
                     string[] colNames = new string[cnt];
-                    string[] attNames = new string[cnt];
+                    string[] attValues = new string[cnt];
                     //if idMap contains LogicalAND attribute then use ANDed where-clause
                     //else use ORed
                     bool[] concatLogical = new bool[cnt];
@@ -413,7 +413,7 @@ namespace UBIK.Interface.Module.XML
                             value = xmlItem.GetAttribute(mapItem.ExternalName);
 
                             colNames[index] = mapItem.InternalName;
-                            attNames[index] = value;
+                            attValues[index] = value;
                             concatLogical[index] = mapItem.LogicalAND;
                             
                             index++;
@@ -423,12 +423,12 @@ namespace UBIK.Interface.Module.XML
 
                     if (index > 0)
                     {
-                        returnStatement = dataFactory.GetObjectByUID(colNames, attNames, concatLogical, metaClass);
+                        contentObject = dataFactory.GetObjectByUID(colNames, attValues, concatLogical, metaClass);
                     }
                 }
             }
 
-            return returnStatement;
+            return contentObject;
         }
 
         public MappingConfiguration ImportConfiguration

@@ -310,9 +310,9 @@ namespace UBIK.Interface.Module.XML
             }
         }
 
-        private XmlNode AddRelationNode(ContentClass ubikContent, ContentClass parentObject, RelationMapping relMap, XmlNode objNode)
+        private XmlNode AddRelationNode(ContentClass ubikContent, ContentClass relObj, RelationMapping relMap, XmlNode objNode)
         {
-            XmlNode relNode = AddLinkNode(parentObject, relMap, objNode);
+            XmlNode relNode = AddLinkNode(relObj, relMap, objNode);
             if (relNode == null)
             {
                 return null;
@@ -322,7 +322,7 @@ namespace UBIK.Interface.Module.XML
                 object val;
                 foreach (PropertyMapping propMap in relMap.PropertyMappings)
                 {
-                    RelationData relData = parentObject.GetRelationDataObject(relMap.InternalName, ubikContent);
+                    RelationData relData = relObj.GetRelationDataObject(relMap.InternalName, ubikContent);
                     if (relData != null && relData.TryGetValue<object>(propMap.InternalName, out val) && val != null)
                     {
                         AddElement(propMap.ExternalName, val is double ? ((double)val).ToString(CultureInfo.InvariantCulture) : val.ToString(), relNode);

@@ -144,9 +144,9 @@ namespace UBIK.Interface.Module.XML {
           if (logEnabled) {
             this.xmlDataExport.EnableLog(this.logFileFullPath);
           }
-          XmlDocument expXMLSchema = new XmlDocument();
-          xmlDataExport.ExportToXML(this.DataView, this.DataObject, expXMLSchema, this.xmlConverter);
-          expXMLSchema.Save(this.exportFileManager.ProcessingFileFullPath);
+          XmlDocument xmlExportDoc = new XmlDocument();
+          xmlDataExport.ExportToXML(this.DataView, this.DataObject, xmlExportDoc, this.xmlConverter);
+          xmlExportDoc.Save(this.exportFileManager.ProcessingFileFullPath);
         }
         this.exportFileManager.StopProcessing();
         this.FinishExport();

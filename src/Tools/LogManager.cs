@@ -120,13 +120,13 @@ namespace UBIK.Interface.Module.XML.Tools {
         if (File.Exists(fileName)) {
           if (deleteExists) {
             File.Delete(fileName);
-            using (StreamWriter stringWriter = File.CreateText(fileName)) {
-              result = (stringWriter != null);
+            using (StreamWriter streamWriter = File.CreateText(fileName)) {
+              result = (streamWriter != null);
             }
           }
         } else {
-          using (StreamWriter stringWriter = File.CreateText(fileName)) {
-            result = (stringWriter != null);
+          using (StreamWriter streamWriter = File.CreateText(fileName)) {
+            result = (streamWriter != null);
           }
         }
       } catch (Exception) {

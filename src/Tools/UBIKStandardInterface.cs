@@ -124,9 +124,9 @@ namespace UBIK.Interface.Module.XML.Tools
             }
         }
 
-        public override bool IsInitialized(UBIK.Kernel.UBIKEnvironment UBIKEnvironment)
+        public override bool IsInitialized(UBIK.Kernel.UBIKEnvironment ubikEnvironment)
         {
-            m_ubikEnvironment = UBIKEnvironment;
+            m_ubikEnvironment = ubikEnvironment;
             m_ubikEnvironment.InitCustomizing(false);
             return (m_ubikEnvironment != null);
         }
